@@ -15,7 +15,7 @@ namespace Solvelin.Rallydev.Helper
 
         public static void Initilize(string user,string password)
         {
-            RestApi = new RallyRestApi(user, password, "https://rally1.rallydev.com", "v2.0");
+            RestApi = new RallyRestApi(user, password, Properties.Settings.Default.RallyServer, "v2.0");
         }
 
         public static List<Model.RallyUser> GetUsers()
