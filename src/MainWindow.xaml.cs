@@ -64,14 +64,12 @@ namespace Solvelin.Rallydev.Helper
                         if (!createResult.Success)
                         {
                             // The first failure stops the batch, leaving earlier tasks created and
-                            // later ones not sent.
+                            // later ones not sent, and no success message follows.
                             MessageBox.Show(createResult.Errors[0], "Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                            break;
+                            return;
                         }
                     }
 
-                    // This message also appears after a break on error, following the error
-                    // message.
                     MessageBox.Show("Tasks Created succesfully for Use story : " + req.StoryId , "Success", MessageBoxButton.OK, MessageBoxImage.Information);
 
                 }
@@ -80,21 +78,27 @@ namespace Solvelin.Rallydev.Helper
                     MessageBox.Show("Cant get the story reference, failed to create tasks", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
-            catch(Exception)
+            catch(Exception ex)
             {
-                MessageBox.Show("Check your Credentials and Network connection... ", "Something went wrong", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Check your Credentials and Network connection... " + ex.Message, "Something went wrong", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
+            // A click while a previous batch is still running is ignored, since RunWorkerAsync
+            // would throw.
+            if (bgTasks.IsBusy)
+            {
+                return;
+            }
+
             TaskRequest req = new TaskRequest { User = this.txtUser.Text, Pwd = this.txtPwd.Password, Tasks = this.dataGridTasks.ItemsSource as List<Model.Task>, StoryId = this.txtStoryId.Text ,shouldUpdateActuals = this.chkUpdateActuals.IsChecked.GetValueOrDefault(false)};
             // The bar's maximum equals the task count because progress is reported as an index,
             // not a percent.
             this.progressBar.Maximum = req.Tasks.Count;
             this.progressBar.Value = 0;
 
-            // RunWorkerAsync throws if a previous batch is still running.
             bgTasks.RunWorkerAsync(req);
         }
 
@@ -113,10 +117,10 @@ namespace Solvelin.Rallydev.Helper
 
         private void lstTemplates_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // The grid is detached before the shared list is cleared and refilled, then reattached
-            // so it redraws.
+            // The grid is detached and handed a new list, then reattached so it redraws; a running
+            // batch keeps enumerating the old list.
             this.dataGridTasks.ItemsSource = null;
-            this.tasks.Clear();
+            this.tasks = new List<Model.Task>();
 
             // With no selection the DefectTemplate setting is used; each template name must also
             // be a setting holding a StringCollection.

@@ -84,8 +84,8 @@ namespace Solvelin.Rallydev.Helper
             DynamicJsonObject toCreate = new DynamicJsonObject();
             toCreate["Name"] = item.Name;
             toCreate["Estimate"] = item.Estimate;
-            // Throws if no owner was picked for this row, since RallyUser is then null.
-            toCreate["Owner"] = item.RallyUser.UserRef;
+            // A row with no owner picked creates an unowned task.
+            toCreate["Owner"] = item.RallyUser == null ? null : item.RallyUser.UserRef;
             if (req.shouldUpdateActuals)
             {
                 toCreate["Actuals"] = item.Estimate;

@@ -83,6 +83,9 @@ namespace Solvelin.Rallydev.Helper.Tests
             Assert.Throws<KeyNotFoundException>(() => ((DynamicJsonObject)created[0])["Actuals"]);
             Assert.Equal(2.5m, created[1].Actuals);
 
+            var unowned = RallydevHelper.CreateTask(new TaskRequest(), storyRef, workspaceRef, new Model.Task { Name = "No owner picked" });
+            Assert.True(unowned.Success);
+
             var refused = RallydevHelper.CreateTask(new TaskRequest(), storyRef, workspaceRef, new Model.Task { Name = "", RallyUser = owner });
             Assert.False(refused.Success);
             Assert.Contains("Name", refused.Errors[0]);
