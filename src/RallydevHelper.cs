@@ -94,9 +94,7 @@ namespace Solvelin.Rallydev.Helper
             toCreate["ToDo"] = item.Estimate;
             toCreate["WorkProduct"] = storyRef;
             
-            CreateResult createResult = RestApi.Create(workspaceRef, "task", toCreate);
-
-            return createResult;
+            return RestApi.Create(workspaceRef, "task", toCreate);
         }
 
         public static string GetUserRef(string workspaceRef , Model.Task item)
