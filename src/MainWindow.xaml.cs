@@ -124,9 +124,9 @@ namespace Solvelin.Rallydev.Helper
 
             // With no selection the DefectTemplate setting is used; each template name must also
             // be a setting holding a StringCollection.
-            var tempKey = lstTemplates.SelectedItem == null ? "DefectTemplate" : lstTemplates.SelectedItem.ToString();
-            var task = Properties.Settings.Default[tempKey] as System.Collections.Specialized.StringCollection;
-            foreach (var item in task)
+            var templateKey = lstTemplates.SelectedItem == null ? "DefectTemplate" : lstTemplates.SelectedItem.ToString();
+            var taskNames = Properties.Settings.Default[templateKey] as System.Collections.Specialized.StringCollection;
+            foreach (var item in taskNames)
             {
                 // Estimates start at zero and are edited in the grid.
                 tasks.Add(new Model.Task { Name = item, Estimate = 0.0f });
